@@ -14,7 +14,7 @@ using System.Windows.Forms;
 
 class UpdateForm : Form
 {
-    const string Endpoint="https://updates.example/static/client-updates/v2/";
+    static readonly string Endpoint=System.Configuration.ConfigurationManager.AppSettings["Endpoint"]??"https://updates.example/static/client-updates/v2/";
     readonly string root;
     readonly Label status;
     readonly ProgressBar progress;
