@@ -332,7 +332,7 @@ class UpdateForm : Form
             });
             Close();
         }
-        catch(Exception e){Say("Không mở được game: "+e.Message);release=null;action.Text="Kiểm tra lại";}
+        catch(Exception e){Say("Không mở được game: "+e.Message);release=null;ready=false;action.Text="Kiểm tra lại";}
     }
     [STAThread] static void Main(string[] args)
     {
