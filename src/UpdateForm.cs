@@ -327,7 +327,7 @@ class UpdateForm : Form
             Process.Start(new ProcessStartInfo(Path.Combine(root,"game.exe"))
             {
                 WorkingDirectory=root,
-                Arguments=string.Join(" ",Environment.GetCommandLineArgs().Skip(1).Where(delegate(string a){return a!="--check-only";}).Select(delegate(string a){return "\""+a.Replace("\"","\\\"")+"\"";}).ToArray()),
+                Arguments=string.Join(" ",Environment.GetCommandLineArgs().Skip(1).Where(delegate(string a){return a!="--check-only";}).Select(delegate(string a){return "\""+System.Text.RegularExpressions.Regex.Replace(a,@"(\\*)(?=""|\z)","$1$1").Replace("\"","\\\"")+"\"";}).ToArray()),
                 UseShellExecute=false
             });
             Close();

@@ -103,7 +103,7 @@ def test_install_window():
 def test_launch():
     endpoint, _ = serve()
     game = game_folder(endpoint, RELEASE); shutil.copy(GAME, game)
-    p = updater(game, "--server", "a b")
+    p = updater(game, "--server", "a b", "C:\\Games\\")
     wait("Đã cập nhật phiên bản 2.0.")
     os.remove(os.path.join(game, "game.exe"))
     click("Vào game")
@@ -113,7 +113,7 @@ def test_launch():
     click("Cập nhật ngay")
     click("Vào game")
     p.wait(20)
-    assert read(os.path.join(game, "game-started.txt")).split() == [b"--server", b"a", b"b"]
+    assert read(os.path.join(game, "game-started.txt")).splitlines() == [b"--server", b"a b", b"C:\\Games\\"]
 
 def test_check_only():
     endpoint, _ = serve()
