@@ -9,9 +9,6 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-#pragma warning disable 0168
-#pragma warning disable 0219
-
 class UpdateForm : Form
 {
     static readonly string Endpoint=System.Configuration.ConfigurationManager.AppSettings["Endpoint"]??"https://updates.example/static/client-updates/v2/";
