@@ -18,9 +18,9 @@ class UpdateForm : Form
     readonly Button action;
     readonly Button cancel;
     /// <summary>
-    /// 33554432 is 32*1024*1024, the same cap Fetch applies to the manifest.
+    /// The same 32 MiB cap that Fetch applies to the manifest.
     /// </summary>
-    readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=33554432};
+    readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=32*1024*1024};
     Release release;
     List<Entry> changes;
     bool busy,ready;
